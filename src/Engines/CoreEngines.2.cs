@@ -18,7 +18,7 @@ namespace ProxSuitePRO.Engines
             var findings = new List<FindingItem>();
             int autologgerCount = 0;
 
-            string[] targetAutologgers = { Rev("ytiruceS-goLtnevE"), Rev("metsyS-goLtnevE"), Rev("reggoLipArednefeD"), Rev("reggoLtiduArednefeD") };
+            string[] targetAutologgers = { DynamicRuleEngine.RStr("ytiruceS-goLtnevE"), DynamicRuleEngine.RStr("metsyS-goLtnevE"), DynamicRuleEngine.RStr("reggoLipArednefeD"), DynamicRuleEngine.RStr("reggoLtiduArednefeD") };
     foreach (var log in targetAutologgers)
     {
         try
@@ -152,9 +152,9 @@ namespace ProxSuitePRO.Engines
             }
 
             int selfPid = Process.GetCurrentProcess().Id;
-            string[] lolBins = { "powershell", "pwsh", "cmd", "rundll32", "regsvr32", "mshta", "wscript", "cscript", Rev("pmudcorp"), Rev("pmudonan") };
-            string snapLib = Rev("lld.erocgbd");
-            string altDumpLib = Rev("lld.plehgbd");
+            string[] lolBins = { "powershell", "pwsh", "cmd", "rundll32", "regsvr32", "mshta", "wscript", "cscript", DynamicRuleEngine.RStr("pmudcorp"), DynamicRuleEngine.RStr("pmudonan") };
+            string snapLib = DynamicRuleEngine.RStr("lld.erocgbd");
+            string altDumpLib = DynamicRuleEngine.RStr("lld.plehgbd");
 
             foreach (var proc in Process.GetProcesses())
             {

@@ -375,6 +375,33 @@ namespace ProxSuitePRO.Engines
             return results;
         }
 
+        /// <summary>
+        /// The DWORD stored under HKLM\subKey, or the default when the key or value is missing or
+        /// unreadable.
+        /// </summary>
+        private static int ReadRegDword(string subKey, string valueName, int defaultValue)
+        {
+            try
+            {
+                using (var key = Registry.LocalMachine.OpenSubKey(subKey))
+                {
+                    object val = key?.GetValue(valueName);
+                    return val == null ? defaultValue : Convert.ToInt32(val);
+                }
+            }
+            catch { return defaultValue; }
+        }
+
+        /// <summary>
+        /// True when the file carries an Authenticode signature; false when it is missing or
+        /// unsigned.
+        /// </summary>
+        private static bool IsFileAuthenticodeSigned(string path)
+        {
+            try { return File.Exists(path) && X509Certificate.CreateFromSignedFile(path) != null; }
+            catch { return false; }
+        }
+
         // ==========================================================
         // MODULE 6: DRIVERRADAR (Vulnerable Driver & BYOVD Rootkit Audit)
         // ==========================================================

@@ -23,7 +23,7 @@ namespace ProxSuitePRO.Engines
         /// <summary>
         /// Returns the characters in reverse order, e.g. "abc" becomes "cba".
         /// </summary>
-        private static string RStr(string s)
+        internal static string RStr(string s)
         {
             char[] chars = s.ToCharArray();
             Array.Reverse(chars);
