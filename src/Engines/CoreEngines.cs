@@ -301,6 +301,22 @@ namespace ProxSuitePRO.Engines
 
         public static string DetectCryptoCoin(string text)
         {
+            // The whole (trimmed) text must be one address. Base58 leaves out 0, O, I and l;
+            // bech32 leaves out 1, b, i and o after its "1" separator.
+            string t = (text ?? "").Trim();
+            const string b58 = "[1-9A-HJ-NP-Za-km-z]";
+            const string bech = "[02-9ac-hj-np-z]";
+            var formats = new[]
+            {
+                new[] { "BTC", "^([13]" + b58 + "{25,34}|bc1" + bech + "{25,87})$" },
+                new[] { "ETH", "^0x[0-9a-fA-F]{40}$" },
+                new[] { "XMR", "^[48]" + b58 + "{94}$" },
+                new[] { "LTC", "^([LM]" + b58 + "{26,33}|ltc1" + bech + "{25,87})$" },
+                new[] { "DOGE", "^D[5-9A-HJ-NP-U]" + b58 + "{32}$" },
+                new[] { "TRX", "^T" + b58 + "{33}$" }
+            };
+            foreach (var f in formats)
+                if (System.Text.RegularExpressions.Regex.IsMatch(t, f[1])) return f[0];
             return null;
         }
 
