@@ -12,8 +12,8 @@ namespace ProxSuitePRO.Security
     {
         private const int DACL_SECURITY_INFORMATION = 0x4;
         // Everyone is denied PROCESS_TERMINATE (0x1), PROCESS_VM_WRITE (0x20) and
-        // PROCESS_SUSPEND_RESUME (0x800); the owner and SYSTEM keep full access.
-        private const string ProcessSddl = "D:(D;;0x821;;;WD)(A;;GA;;;OW)(A;;GA;;;SY)";
+        // PROCESS_SUSPEND_RESUME (0x800); SYSTEM and Administrators keep full access.
+        private const string ProcessSddl = "D:(D;;0x821;;;WD)(A;;GA;;;SY)(A;;GA;;;BA)";
 
         private static readonly object _sync = new object();
         private static bool _armed;
