@@ -557,7 +557,7 @@ namespace ProxSuitePRO.Engines
             return entropy;
         }
 
-        private static string GetQuarantineDir()
+        internal static string GetQuarantineDir()
         {
             // The vault lives under the machine-wide ProgramData folder, so it is shared by all
             // users.
