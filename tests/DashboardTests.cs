@@ -99,6 +99,9 @@ namespace ProxSuitePRO.Tests
             hook.Prefixes.Add(url);
             hook.Start();
             SiemDispatcher.SetWebhookUrl(url);
+            // The threat-intel feed is pointed at a closed port on this machine, never outside.
+            string feedCfg = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "prox_c2feed.cfg");
+            File.WriteAllText(feedCfg, "http://127.0.0.1:1/ipblocklist.txt");
             try
             {
                 IAsyncResult post = hook.BeginGetContext(null, null);
@@ -124,6 +127,7 @@ namespace ProxSuitePRO.Tests
             {
                 hook.Close();
                 SiemDispatcher.SetWebhookUrl("");
+                File.Delete(feedCfg);
                 Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", eventLogType);
                 if (Directory.Exists(eventLogDir)) Directory.Delete(eventLogDir, true);
                 foreach (string c in newCanaries) File.Delete(c);
