@@ -37,18 +37,6 @@ namespace ProxSuitePRO.Tests
             form.list.Items.Cast<ListViewItem>().First(r => which((FindingItem)r.Tag)).Selected = true;
         }
 
-        static string Cli(string args)
-        {
-            var psi = new ProcessStartInfo("mono", "ProxSuitePRO.exe " + args) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (var p = Process.Start(psi))
-            {
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return output;
-            }
-        }
-
         const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
         static string RunValue()
@@ -66,9 +54,9 @@ namespace ProxSuitePRO.Tests
             string before = RunValue();
             try
             {
-                Assert.Contains("SUCCESS", Cli("--install-startup"));
+                Assert.Contains("SUCCESS", Cli.Run("--install-startup"));
                 Assert.Equal("\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProxSuitePRO.exe") + "\" --silent", RunValue());
-                Assert.Contains("removed", Cli("--uninstall-startup"));
+                Assert.Contains("removed", Cli.Run("--uninstall-startup"));
                 Assert.Null(RunValue());
             }
             finally

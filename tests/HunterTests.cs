@@ -11,25 +11,6 @@ namespace ProxSuitePRO.Tests
 {
     public class HunterTests
     {
-        // Runs a CLI mode as a child process and returns its output; the live log is put back as it was.
-        private static string Run(string args, string envName = null, string envValue = null)
-        {
-            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ProxSuite");
-            string log = Path.Combine(dir, "events.jsonl");
-            bool hadDir = Directory.Exists(dir);
-            byte[] before = File.Exists(log) ? File.ReadAllBytes(log) : null;
-            var psi = new ProcessStartInfo("mono", "ProxSuitePRO.exe " + args) { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            if (envName != null) psi.EnvironmentVariables[envName] = envValue;
-            try { using (var p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; } }
-            finally
-            {
-                if (before != null) File.WriteAllBytes(log, before);
-                else if (!hadDir) { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
-                else File.Delete(log);
-            }
-        }
-
         // Starts a dummy process that lives until Stop closes its stdin (its shell's `read` then ends).
         private static Process Start(string file, string args)
         {
@@ -49,11 +30,11 @@ namespace ProxSuitePRO.Tests
             var ps = Start("sh", "-c \"read x\" powershell.exe -nop -w hidden -enc SQBFAFgAIAAoAE4AZQB3AC0ATwBiAGoAZQBjAHQA");
             var cu = Start("sh", "-c \"read x\" certutil.exe -urlcache -split -f http://127.0.0.1/p.exe p.exe");
             string hit;
-            try { hit = Run("--lolbas"); }
+            try { hit = Cli.Run("--lolbas"); }
             finally { Stop(ps); Stop(cu); }
             Assert.Contains("(PID: " + ps.Id + "): LOLBAS ABUSE: Encoded PowerShell command (-EncodedCommand) (MITRE ATT&CK T1059.001)", hit);
             Assert.Contains("(PID: " + cu.Id + "): LOLBAS ABUSE: certutil remote file download (-urlcache) (MITRE ATT&CK T1105)", hit);
-            Assert.Contains("[CLEAN] Win32_Process Command Lines", Run("--lolbas"));
+            Assert.Contains("[CLEAN] Win32_Process Command Lines", Cli.Run("--lolbas"));
         }
 
         [Fact]
@@ -63,7 +44,7 @@ namespace ProxSuitePRO.Tests
             try
             {
                 File.WriteAllText(file, "www.google.com\nxjw9qk3hz7lmp2vf.com\n4a6f686e20446f652073656372657420646174612e.t.example.com\n");
-                string o = Run("--dns", "DNS_CACHE_FILE", file);
+                string o = Cli.Run("--dns", "DNS_CACHE_FILE", file);
                 Assert.Matches(@"\[(HIGH|CRITICAL)\] xjw9qk3hz7lmp2vf\.com: ", o);
                 Assert.Contains("[CRITICAL] 4a6f686e20446f652073656372657420646174612e.t.example.com: ", o);
                 Assert.DoesNotContain("google", o);
@@ -80,7 +61,7 @@ namespace ProxSuitePRO.Tests
             {
                 File.WriteAllText(Path.Combine(dir, "m.yara"), "rule HuntMarker { meta: description = \"test marker\" strings: $a = \"PROXHUNT-MARKER\" nocase condition: any of them }");
                 target = Start(Copy(dir, "/bin/bash", "cmdhost"), "-c \"m=proxhunt-marker; read x\"");
-                Assert.Contains("cmdhost (PID: " + target.Id + ") @ 0x", Run("--yara " + dir));
+                Assert.Contains("cmdhost (PID: " + target.Id + ") @ 0x", Cli.Run("--yara " + dir));
             }
             finally { Stop(target); Directory.Delete(dir, true); }
         }
@@ -94,7 +75,7 @@ namespace ProxSuitePRO.Tests
             {
                 string ps = Copy(dir, "/bin/sh", "powershell");
                 word = Start(Copy(dir, "/bin/sh", "winword"), "-c \"" + ps + " -c 'read x'; :\"");
-                string o = Run("--proctree");
+                string o = Cli.Run("--proctree");
                 Assert.Matches(@"\[CRITICAL\] winword(\.exe)? \(PID: " + word.Id + @"\) -> powershell(\.exe)? \(PID: \d+\): .*Office", o);
             }
             finally { Stop(word); Directory.Delete(dir, true); }

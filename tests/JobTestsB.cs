@@ -19,18 +19,6 @@ namespace ProxSuitePRO.Tests
         private static string TempDir(string tag) => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), tag + "-" + Guid.NewGuid().ToString("N"))).FullName;
         private static FindingItem F(string module, string sev) => new FindingItem { Module = module, Severity = sev, Target = "t-" + sev, Details = "d", Pid = 7 };
 
-        // Runs a CLI mode as a child process (HOME optional) and returns its output; the live log is put back as it was.
-        private static string Run(string args, string home = null)
-        {
-            string log = Path.Combine(ProgramData, "ProxSuite", "events.jsonl");
-            byte[] before = File.Exists(log) ? File.ReadAllBytes(log) : null;
-            var psi = new ProcessStartInfo("mono", "ProxSuitePRO.exe " + args) { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            if (home != null) psi.EnvironmentVariables["HOME"] = home;
-            try { using (var p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; } }
-            finally { if (before != null) File.WriteAllBytes(log, before); else File.Delete(log); }
-        }
-
         [Fact]
         public void ThreatScoreFlagsAChildOfCmdWithSusParent()
         {
@@ -224,9 +212,9 @@ namespace ProxSuitePRO.Tests
         [Fact]
         public void UsbUsbBlockExecAndEtwModesReportTheirIdleStatus()
         {
-            Assert.Contains("[CLEAN] Removable Storage Subsystem: ARMED - Ready for USB insertion.", Run("--usb"));
-            Assert.Contains("[CLEAN] Active Running Processes vs. Removable Drives: PROTECTED", Run("--usb-block-exec"));
-            Assert.Contains("[CLEAN] Kernel ETW Process Telemetry Stream: ARMED — Event-driven process creation interceptor (READY TO ARM)", Run("--etw"));
+            Assert.Contains("[CLEAN] Removable Storage Subsystem: ARMED - Ready for USB insertion.", Cli.Run("--usb"));
+            Assert.Contains("[CLEAN] Active Running Processes vs. Removable Drives: PROTECTED", Cli.Run("--usb-block-exec"));
+            Assert.Contains("[CLEAN] Kernel ETW Process Telemetry Stream: ARMED — Event-driven process creation interceptor (READY TO ARM)", Cli.Run("--etw"));
         }
 
         [Fact]
@@ -241,7 +229,7 @@ namespace ProxSuitePRO.Tests
                 File.WriteAllText(Path.Combine(usb, "report.docx"), "doc");
                 Directory.CreateDirectory(Path.Combine(usb, ".Photos"));
                 Assert.True((new DirectoryInfo(Path.Combine(usb, ".Photos")).Attributes & FileAttributes.Hidden) != 0);
-                string o = Run("--disinfect-usb " + usb);
+                string o = Cli.Run("--disinfect-usb " + usb);
                 Assert.Matches(@"\[CRITICAL\] USB Drive .*: DISINFECTED: Destroyed 1 weaponized shortcut \(\.lnk\) files, neutralized 1 malware payloads, and restored [1-9]\d* hidden", o);
                 Assert.Equal(new[] { ".Photos", "plain.lnk", "report.docx" }, Directory.GetFileSystemEntries(usb).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray());
             }
@@ -256,7 +244,7 @@ namespace ProxSuitePRO.Tests
             try
             {
                 File.WriteAllText(Path.Combine(run, "values.xml"), "<values><value name=\"UsbWorm\" type=\"string\">wscript.exe C:\\x\\worm.vbs</value><value name=\"Chat\" type=\"string\">C:\\apps\\discord.exe</value></values>");
-                string o = Run("--school-mode", home);
+                string o = Cli.Run("--school-mode", "HOME", home);
                 Assert.Contains(@"[CRITICAL] HKCU\Software\Microsoft\Windows\CurrentVersion\Run -> UsbWorm: CRITICAL: Removed persistent USB worm auto-starter from registry: wscript.exe c:\x\worm.vbs", o);
                 string left = File.ReadAllText(Path.Combine(run, "values.xml"));
                 Assert.DoesNotContain("UsbWorm", left);

@@ -31,16 +31,6 @@ int main(void) {
             return Process.Start(psi);
         }
 
-        static string Cli(string args)
-        {
-            using (var p = Start("mono", "ProxSuitePRO.exe " + args))
-            {
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return output;
-            }
-        }
-
         static Process StartCmd()
         {
             Directory.CreateDirectory(Tmp);
@@ -86,7 +76,7 @@ int main(void) {
             try
             {
                 string outDir = Path.Combine(Tmp, "dumps");
-                string output = Cli("--dump-rwx " + cmd.Id + " " + outDir);
+                string output = Cli.Run("--dump-rwx " + cmd.Id + " " + outDir);
                 Assert.Contains("Dumped 1 suspicious memory page(s)", output);
                 byte[] dump = File.ReadAllBytes(Directory.GetFiles(outDir, "dump_pid" + cmd.Id + "_0x*_4KB.bin").Single());
                 Assert.Equal(new byte[] { 0xB8, 0x18, 0, 0, 0, 0x0F, 0x05 }, dump.Take(7));
@@ -98,9 +88,9 @@ int main(void) {
         public void DumpRwxReportsZeroPagesAndUsage()
         {
             var sleeper = Start("sleep", "30");
-            try { Assert.Contains("Zero unbacked RWX pages found", Cli("--dump-rwx " + sleeper.Id + " " + Path.Combine(Tmp, "none"))); }
+            try { Assert.Contains("Zero unbacked RWX pages found", Cli.Run("--dump-rwx " + sleeper.Id + " " + Path.Combine(Tmp, "none"))); }
             finally { End(sleeper); Clean(); }
-            Assert.Contains("Usage: ProxSuitePRO.exe --dump-rwx <PID>", Cli("--dump-rwx"));
+            Assert.Contains("Usage: ProxSuitePRO.exe --dump-rwx <PID>", Cli.Run("--dump-rwx"));
         }
 
         [Fact]
