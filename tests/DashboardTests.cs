@@ -92,7 +92,9 @@ namespace ProxSuitePRO.Tests
             File.WriteAllText(feedCfg, "http://127.0.0.1:1/ipblocklist.txt");
             try
             {
-                IAsyncResult post = hook.BeginGetContext(null, null);
+                // The hook answers on its own thread, as the post completes inside the Full Scan run.
+                string method = null, body = null;
+                hook.BeginGetContext(ar => { var ctx = hook.EndGetContext(ar); method = ctx.Request.HttpMethod; body = new StreamReader(ctx.Request.InputStream).ReadToEnd(); ctx.Response.Close(); }, null);
                 using (var form = new MainDashboardForm())
                 {
                     form.Show();
@@ -102,11 +104,7 @@ namespace ProxSuitePRO.Tests
                     int crit = shown.Count(f => f.Severity == "CRITICAL"), high = shown.Count(f => f.Severity == "HIGH");
                     Assert.StartsWith("CRITICAL: " + crit + " | HIGH: " + high + " |", form.status.Text);
 
-                    Assert.True(post.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)), "no webhook POST");
-                    HttpListenerContext ctx = hook.EndGetContext(post);
-                    string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-                    ctx.Response.Close();
-                    Assert.Equal("POST", ctx.Request.HttpMethod);
+                    Assert.Equal("POST", method);
                     Assert.Contains("Critical: **" + crit + "** | High: **" + high + "**", body);
                     form.Close();
                 }

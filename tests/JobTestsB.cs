@@ -139,13 +139,11 @@ namespace ProxSuitePRO.Tests
                 SiemDispatcher.SetWebhookUrl(url);
                 Assert.True(SiemDispatcher.IsWebhookConfigured());
                 Assert.Equal(url.Substring(0, 24) + "...", SiemDispatcher.GetMaskedWebhook());
-                var pending = http.BeginGetContext(null, null);
+                // The listener answers on its own thread: the post completes inside DispatchFindings.
+                string body = null;
+                http.BeginGetContext(ar => { var ctx = http.EndGetContext(ar); body = new StreamReader(ctx.Request.InputStream).ReadToEnd(); ctx.Response.Close(); }, null);
                 var crit = new FindingItem { Module = "LOLBAS Command Hunter", Severity = "CRITICAL", Target = "evil.exe (PID: 9)", Details = "bad \"x\"", Pid = 9 };
                 Assert.Equal(2, SiemDispatcher.DispatchFindings(new List<FindingItem> { crit, F("A", "HIGH"), F("A", "CLEAN") }));
-                Assert.True(pending.AsyncWaitHandle.WaitOne(10000));
-                var ctx = http.EndGetContext(pending);
-                string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-                ctx.Response.Close();
                 string content = (string)((Dictionary<string, object>)Json.DeserializeObject(body))["content"];
                 Assert.Contains("Critical: **1** | High: **1**", content);
                 Assert.Contains("`[CRITICAL]` **LOLBAS Command Hunter** -> `evil.exe (PID: 9)`: bad 'x'", content);
@@ -163,6 +161,37 @@ namespace ProxSuitePRO.Tests
                 Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", oldEv);
                 http.Close();
                 Directory.Delete(evDir, true);
+            }
+        }
+
+        [Fact]
+        public void AutoscanDeliversTheWholeSiemPostBeforeItExits()
+        {
+            var tl = new TcpListener(IPAddress.Loopback, 0); tl.Start(); int port = ((IPEndPoint)tl.LocalEndpoint).Port; tl.Stop();
+            string url = "http://127.0.0.1:" + port + "/autoscan-hook/";
+            string evDir = TempDir("evlog"), reports = Path.Combine(ProgramData, "ProxSuite");
+            string feedCfg = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "prox_c2feed.cfg");
+            string[] oldReports = Directory.Exists(reports) ? Directory.GetFiles(reports, "*.html") : new string[0];
+            var http = new HttpListener();
+            http.Prefixes.Add(url);
+            http.Start();
+            string body = null;
+            http.BeginGetContext(ar => { var ctx = http.EndGetContext(ar); body = new StreamReader(ctx.Request.InputStream).ReadToEnd(); ctx.Response.Close(); }, null);
+            try
+            {
+                SiemDispatcher.SetWebhookUrl(url);
+                // The threat-intel feed is pointed at a closed port on this machine, never outside.
+                File.WriteAllText(feedCfg, "http://127.0.0.1:1/ipblocklist.txt");
+                Assert.Equal("", Cli.Run("/autoscan", "MONO_EVENTLOG_TYPE", "local:" + evDir));
+                Assert.Matches("Host: `" + Regex.Escape(Environment.MachineName) + @"` .* Critical: \*\*\d+\*\* \| High: \*\*\d+\*\*", body);
+            }
+            finally
+            {
+                SiemDispatcher.SetWebhookUrl("");
+                File.Delete(feedCfg);
+                http.Close();
+                Directory.Delete(evDir, true);
+                if (Directory.Exists(reports)) foreach (string r in Directory.GetFiles(reports, "*.html").Except(oldReports)) File.Delete(r);
             }
         }
 

@@ -216,9 +216,9 @@ namespace ProxSuitePRO.Engines
                     using (var client = new System.Net.WebClient())
                     {
                         client.Headers[System.Net.HttpRequestHeader.ContentType] = "application/json";
-                        // The post is only started here, so the count reflects an attempt, not a
-                        // delivery.
-                        client.UploadStringAsync(new Uri(webhook), "POST", jsonPayload);
+                        // The post completes before this returns, so a caller that exits right
+                        // after still delivers it.
+                        client.UploadString(new Uri(webhook), "POST", jsonPayload);
                         successCount++;
                     }
                 }
