@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace ProxSuitePRO.Engines
@@ -149,26 +150,64 @@ namespace ProxSuitePRO.Engines
                 if (l.Length == 0) continue;
                 var why = new List<string>();
                 int s = l.Length >= 10 ? 1 : 0;
-                double entropy = l.GroupBy(c => c).Sum(g => { double p = (double)g.Count() / l.Length; return -p * Math.Log(p, 2); });
-                if (entropy >= 3.5) { s += 2; why.Add("entropy " + entropy.ToString("0.00")); }
+                double entropy = CalculateShannonEntropy(Encoding.ASCII.GetBytes(l));
+                if (entropy >= 3.5)
+                {
+                    s += 2;
+                    why.Add("entropy " + entropy.ToString("0.00"));
+                }
                 int run = 0, maxRun = 0;
-                foreach (char c in l) { run = (c >= 'a' && c <= 'z' && "aeiouy".IndexOf(c) < 0) ? run + 1 : 0; maxRun = Math.Max(maxRun, run); }
-                if (maxRun >= 5) { s += 2; why.Add("consonant run of " + maxRun); }
+                foreach (char c in l)
+                {
+                    run = (c >= 'a' && c <= 'z' && "aeiouy".IndexOf(c) < 0) ? run + 1 : 0;
+                    maxRun = Math.Max(maxRun, run);
+                }
+                if (maxRun >= 5)
+                {
+                    s += 2;
+                    why.Add("consonant run of " + maxRun);
+                }
                 int letters = l.Count(char.IsLetter), vowels = l.Count(c => "aeiou".IndexOf(c) >= 0);
-                if (letters >= 6 && vowels < 0.15 * letters) { s += 2; why.Add("few vowels"); }
+                if (letters >= 6 && vowels < 0.15 * letters)
+                {
+                    s += 2;
+                    why.Add("few vowels");
+                }
                 int switches = 0;
-                for (int k = 1; k < l.Length; k++) if (char.IsDigit(l[k]) != char.IsDigit(l[k - 1])) switches++;
-                if (switches >= 4) { s++; why.Add("digits mixed into letters"); }
+                for (int k = 1; k < l.Length; k++)
+                {
+                    if (char.IsDigit(l[k]) != char.IsDigit(l[k - 1])) switches++;
+                }
+                if (switches >= 4)
+                {
+                    s++;
+                    why.Add("digits mixed into letters");
+                }
                 if (i < labels.Length - 2)
                 {
-                    if (l.Length >= 40) { s += 5; why.Add("very long label (" + l.Length + " chars, tunnelling)"); }
+                    if (l.Length >= 40)
+                    {
+                        s += 5;
+                        why.Add("very long label (" + l.Length + " chars, tunnelling)");
+                    }
                     if (Regex.IsMatch(l, "^[0-9a-f]{16,}$") || (Regex.IsMatch(l, "^[a-z2-7]{16,}$") && l.Count(char.IsDigit) >= 2))
-                    { s += 4; why.Add("hex/base32-encoded subdomain (tunnelling)"); }
+                    {
+                        s += 4;
+                        why.Add("hex/base32-encoded subdomain (tunnelling)");
+                    }
                 }
-                if (s > best) { best = s; bestWhy = why; }
+                if (s > best)
+                {
+                    best = s;
+                    bestWhy = why;
+                }
             }
             reasons.AddRange(bestWhy);
-            if (host.Length >= 100) { best += 5; reasons.Add("very long name (" + host.Length + " chars, tunnelling)"); }
+            if (host.Length >= 100)
+            {
+                best += 5;
+                reasons.Add("very long name (" + host.Length + " chars, tunnelling)");
+            }
             return best;
         }
 
