@@ -63,6 +63,27 @@ namespace ProxSuitePRO.Tests
                 Assert.Equal(bytes, File.ReadAllBytes(file));
                 Assert.False(File.Exists(Path.Combine(CoreEngines.GetQuarantineDir(), guid + ".pqv")));
 
+                // A file that cannot be deleted (here on a read-only mount) stays, with no vault entry.
+                Func<string, int> mount = a => { using (var p = Process.Start("mount", a)) { p.WaitForExit(); return p.ExitCode; } };
+                int entries = Directory.GetFiles(CoreEngines.GetQuarantineDir()).Length;
+                Assert.Equal(0, mount("--bind " + dir + " " + dir));
+                try
+                {
+                    Assert.Equal(0, mount("-o remount,bind,ro " + dir));
+                    Assert.StartsWith("Quarantine failed", CoreEngines.QuarantineFile(file).Details);
+                }
+                finally { using (var p = Process.Start("umount", dir)) p.WaitForExit(); }
+                Assert.Equal(bytes, File.ReadAllBytes(file));
+                Assert.Equal(entries, Directory.GetFiles(CoreEngines.GetQuarantineDir()).Length);
+
+                // A damaged vault copy is not written back.
+                id = Regex.Match(CoreEngines.QuarantineFile(file).Details, @"Vault ID ([0-9a-f]{8})").Groups[1].Value;
+                guid = Path.GetFileNameWithoutExtension(Directory.GetFiles(CoreEngines.GetQuarantineDir(), id + "*.pqm").Single());
+                string pqv = Path.Combine(CoreEngines.GetQuarantineDir(), guid + ".pqv");
+                File.WriteAllBytes(pqv, File.ReadAllBytes(pqv).Skip(1).ToArray());
+                Assert.False(CoreEngines.RestoreFromQuarantine(guid));
+                Assert.False(File.Exists(file));
+
                 var missing = CoreEngines.QuarantineFile(Path.Combine(dir, "nope.bin"));
                 Assert.Equal("MEDIUM", missing.Severity);
                 Assert.StartsWith("File not found", missing.Details);
@@ -142,11 +163,11 @@ namespace ProxSuitePRO.Tests
                 // The listener answers on its own thread: the post completes inside DispatchFindings.
                 string body = null;
                 http.BeginGetContext(ar => { var ctx = http.EndGetContext(ar); body = new StreamReader(ctx.Request.InputStream).ReadToEnd(); ctx.Response.Close(); }, null);
-                var crit = new FindingItem { Module = "LOLBAS Command Hunter", Severity = "CRITICAL", Target = "evil.exe (PID: 9)", Details = "bad \"x\"", Pid = 9 };
+                var crit = new FindingItem { Module = "LOLBAS Command Hunter", Severity = "CRITICAL", Target = @"C:\Temp\evil.exe (PID: 9)", Details = "bad \"x\"\r\nC:\\Temp", Pid = 9 };
                 Assert.Equal(2, SiemDispatcher.DispatchFindings(new List<FindingItem> { crit, F("A", "HIGH"), F("A", "CLEAN") }));
                 string content = (string)((Dictionary<string, object>)Json.DeserializeObject(body))["content"];
                 Assert.Contains("Critical: **1** | High: **1**", content);
-                Assert.Contains("`[CRITICAL]` **LOLBAS Command Hunter** -> `evil.exe (PID: 9)`: bad 'x'", content);
+                Assert.Contains("`[CRITICAL]` **LOLBAS Command Hunter** -> `C:\\Temp\\evil.exe (PID: 9)`: bad 'x'\r\nC:\\Temp\n", content);
                 Assert.NotEmpty(Directory.GetFiles(evDir, "*", SearchOption.AllDirectories));
 
                 SiemDispatcher.SetWebhookUrl("ftp://x");
@@ -209,6 +230,9 @@ namespace ProxSuitePRO.Tests
                 SiemLogWriter.AppendToLiveLog(F("USB Sentinel", "CRITICAL"));
                 var d = (Dictionary<string, object>)Json.DeserializeObject(File.ReadAllLines(log).Single());
                 Assert.Equal(new object[] { "USB Sentinel", "CRITICAL", 7, "t-CRITICAL", "d" }, new[] { "module", "severity", "pid", "target", "details" }.Select(k => d[k]).ToArray());
+                // A finding with no process id is logged with pid 0.
+                SiemLogWriter.AppendToLiveLog(new FindingItem { Module = "Quarantine Vault", Severity = "HIGH", Target = "f", Details = "d", Pid = null });
+                Assert.Equal(0, ((Dictionary<string, object>)Json.DeserializeObject(File.ReadAllLines(log)[1]))["pid"]);
             }
             finally { if (before != null) File.WriteAllBytes(log, before); else File.Delete(log); }
         }

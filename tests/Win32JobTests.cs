@@ -145,7 +145,8 @@ int main(void) {
             {
                 string home = Path.Combine(Tmp, "home");
                 Directory.CreateDirectory(home);
-                var guard = Start("mono", "ProxSuitePRO.exe --arm-canary", home);
+                // The guard may kill root's processes but not another user's (no CAP_KILL).
+                var guard = Start("setpriv", "--bounding-set=-kill mono ProxSuitePRO.exe --arm-canary", home);
                 var output = new System.Text.StringBuilder();
                 guard.OutputDataReceived += (o, e) => { lock (output) output.AppendLine(e.Data); };
                 guard.BeginOutputReadLine();
@@ -160,6 +161,19 @@ int main(void) {
                     End(writer);
                     Assert.True(killed);
                     Assert.True(printed("Terminated process bash (PID: " + pid + ")"));
+
+                    // A locker that cannot be killed is not reported as terminated.
+                    var locker = Start("setpriv", "--reuid=65534 --regid=65534 --clear-groups bash -c 'exec 3<\"$HOME/~canary_vault_financials.xlsx\"; exec sleep 30'", home);
+                    try
+                    {
+                        Thread.Sleep(500);
+                        lock (output) output.Clear();
+                        File.AppendAllText(Path.Combine(home, "~canary_vault_financials.xlsx"), "x");
+                        Assert.True(printed("Terminated process Unknown Ransomware (PID: Terminated/Blocked)"));
+                        Assert.False(locker.HasExited);
+                        lock (output) Assert.DoesNotContain("(PID: " + locker.Id + ")", output.ToString());
+                    }
+                    finally { End(locker); }
                 }
                 finally { End(guard); }
             });

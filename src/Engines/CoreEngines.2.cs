@@ -306,8 +306,8 @@ namespace ProxSuitePRO.Engines
             catch (WebException wex)
             {
                 if (wex.Response != null)
+                using (var resp = (HttpWebResponse)wex.Response)
                 {
-                    var resp = (HttpWebResponse)wex.Response;
                     if (resp.StatusCode == HttpStatusCode.NotFound) return "VT: Hash not found in database";
                     // HttpStatusCode in .NET Framework has no named member for 429, hence the
                     // cast.
@@ -623,10 +623,10 @@ namespace ProxSuitePRO.Engines
                 string metaPath = Path.Combine(vaultDir, guid + ".pqm");
                 File.WriteAllText(metaPath, metaJson);
 
-                // The metadata is already on disk before the original is removed, so the vault
-                // entry stays restorable whatever happens at this step. A failed delete is
-                // swallowed, and the result below still reports QUARANTINED.
-                try { File.Delete(filePath); } catch {}
+                // The metadata is already on disk before the original is removed. When the delete
+                // fails (a locked or running file), the vault entry is removed again and the
+                // failure is reported below, since the file stays where it was.
+                try { File.Delete(filePath); } catch { File.Delete(vaultPath); File.Delete(metaPath); throw; }
 
                 return new FindingItem
                 {
@@ -676,6 +676,13 @@ namespace ProxSuitePRO.Engines
                     // ^ k ^ k == 0x41. Restore therefore depends on _quarantineXorKey being
                     // unchanged since the file was quarantined.
                     decryptedBytes[i] = (byte)(encryptedBytes[i] ^ _quarantineXorKey[i % _quarantineXorKey.Length]);
+                }
+
+                // Nothing is written unless the restored bytes are the ones the metadata records.
+                var shaMatch = Regex.Match(metaJson, "\"sha256\"\\s*:\\s*\"([0-9a-f]{64})\"");
+                using (var sha = System.Security.Cryptography.SHA256.Create())
+                {
+                    if (!shaMatch.Success || BitConverter.ToString(sha.ComputeHash(decryptedBytes)).Replace("-", "").ToLowerInvariant() != shaMatch.Groups[1].Value) return false;
                 }
 
                 string dir = Path.GetDirectoryName(originalPath);

@@ -244,9 +244,9 @@ namespace ProxSuitePRO.Engines
             }
             catch (Exception ex)
             {
-                // Failure of the engine itself is still reported as CLEAN, with the exception text
-                // in Details.
-                findings.Add(new FindingItem { Module = "YARA Signature Scanner", Severity = "CLEAN", Target = "YARA Core", Details = "YARA scan complete: " + ex.Message, Pid = 0 });
+                // Failure of the engine itself is reported as ERROR, with the exception text in
+                // Details.
+                findings.Add(new FindingItem { Module = "YARA Signature Scanner", Severity = "ERROR", Target = "YARA Core", Details = "YARA scan failed: " + ex.Message, Pid = 0 });
             }
             return findings;
         }
@@ -607,14 +607,16 @@ namespace ProxSuitePRO.Engines
                 foreach (var p in lockingProcs)
                 {
                     // System PIDs and this process are never terminated. After the first
-                    // successful kill the search stops.
+                    // successful kill the search stops; a process that cannot be killed is not
+                    // recorded.
                     if (p.Id > 4 && p.Id != selfPid)
                     {
                         try
                         {
-                            terminatedPid = p.Id;
-                            terminatedName = p.ProcessName;
+                            string name = p.ProcessName;
                             p.Kill();
+                            terminatedPid = p.Id;
+                            terminatedName = name;
                             break;
                         }
                         catch { }
@@ -641,9 +643,10 @@ namespace ProxSuitePRO.Engines
 
                                 if (pn.Contains("encrypt") || pn.Contains("locker") || pn.Contains("ransom") || pn.Contains("lockbit") || pn.Contains("blackcat") || pn.Contains("decrypt"))
                                 {
-                                    terminatedPid = p.Id;
-                                    terminatedName = p.ProcessName;
+                                    string name = p.ProcessName;
                                     p.Kill();
+                                    terminatedPid = p.Id;
+                                    terminatedName = name;
                                     break;
                                 }
                             }
@@ -704,8 +707,9 @@ namespace ProxSuitePRO.Engines
                 // Scan for active ransomware executing VSS wipe / shadow deletion commands
                 try
                 {
-                    var searcher = new ManagementObjectSearcher("SELECT ProcessId, CommandLine, Name FROM Win32_Process");
-                    foreach (ManagementObject mo in searcher.Get())
+                    using (var searcher = new ManagementObjectSearcher("SELECT ProcessId, CommandLine, Name FROM Win32_Process"))
+                    using (var results = searcher.Get())
+                    foreach (ManagementObject mo in results)
                     {
                         string cmd = (mo["CommandLine"] ?? "").ToString().ToLowerInvariant();
                         int pid = Convert.ToInt32(mo["ProcessId"]);
@@ -715,7 +719,7 @@ namespace ProxSuitePRO.Engines
                         if (cmd.Contains("delete shadows") || cmd.Contains("shadowcopy delete") || cmd.Contains("delete catalog") || cmd.Contains("bootstatuspolicy ignoreallfailures"))
                         {
                             shadowsTampered = true;
-                            try { Process.GetProcessById(pid).Kill(); } catch { }
+                            try { using (var victim = Process.GetProcessById(pid)) victim.Kill(); } catch { }
                             FindingItem fItem = new FindingItem
                             {
                                 Module = "Ransomware Canary Sentinel",
@@ -729,7 +733,12 @@ namespace ProxSuitePRO.Engines
                         }
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    // A failed process query is reported as such, never as protected.
+                    findings.Add(new FindingItem { Module = "Ransomware Canary Sentinel", Severity = "ERROR", Target = "Shadow Fortress", Details = "VSS wipe command audit failed: " + ex.Message, Pid = 0 });
+                    return findings;
+                }
 
                 // The CLEAN summary appears only when no wipe command was found.
                 if (!shadowsTampered)
@@ -885,7 +894,7 @@ namespace ProxSuitePRO.Engines
             }
             catch (Exception ex)
             {
-                findings.Add(new FindingItem { Module = "Direct Syscall Hunter", Severity = "CLEAN", Target = "Syscall Core", Details = "Direct syscall analysis complete: " + ex.Message, Pid = 0 });
+                findings.Add(new FindingItem { Module = "Direct Syscall Hunter", Severity = "ERROR", Target = "Syscall Core", Details = "Direct syscall analysis failed: " + ex.Message, Pid = 0 });
             }
 
             return findings;

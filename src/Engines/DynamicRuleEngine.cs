@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
 using System.Linq;
+using System.Web.Script.Serialization;
 
 namespace ProxSuitePRO.Engines
 {
@@ -196,23 +197,22 @@ namespace ProxSuitePRO.Engines
                 try
                 {
                     var sb = new StringBuilder();
-                    // "\\n" puts a backslash and "n" into the text, which reads as a newline
-                    // escape once embedded in the JSON string.
-                    sb.AppendFormat("⚡ **ProxSuite PRO SIEM Alert Stream** | Host: `{0}` | User: `{1}` | Critical: **{2}** | High: **{3}**\\n", 
+                    sb.AppendFormat("⚡ **ProxSuite PRO SIEM Alert Stream** | Host: `{0}` | User: `{1}` | Critical: **{2}** | High: **{3}**\n", 
                         Environment.MachineName, Environment.UserName, findings.Count(f => f.Severity == "CRITICAL"), findings.Count(f => f.Severity == "HIGH"));
                     
                     // Lists at most 8 alerts, while the header still carries the full counts.
                     foreach (var alert in highAlerts.Take(8))
                     {
-                        sb.AppendFormat("- `[{0}]` **{1}** -> `{2}`: {3}\\n", 
-                            alert.Severity, alert.Module, alert.Target, (alert.Details ?? "").Replace("\"", "'").Replace("\\", "\\\\"));
+                        sb.AppendFormat("- `[{0}]` **{1}** -> `{2}`: {3}\n", 
+                            alert.Severity, alert.Module, alert.Target, (alert.Details ?? "").Replace("\"", "'"));
                     }
                     if (highAlerts.Count == 0)
                     {
                         sb.Append("✅ All 25 EDR & Memory Forensics engines reported 0 active threats.");
                     }
 
-                    string jsonPayload = "{\"content\":\"" + sb.ToString() + "\"}";
+                    // The serializer escapes quotes, backslashes and line breaks in every field.
+                    string jsonPayload = new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "content", sb.ToString() } });
                     using (var client = new System.Net.WebClient())
                     {
                         client.Headers[System.Net.HttpRequestHeader.ContentType] = "application/json";

@@ -40,7 +40,7 @@ namespace ProxSuitePRO.Engines
                         { "host", Environment.MachineName },
                         { "module", finding.Module },
                         { "severity", finding.Severity },
-                        { "pid", finding.Pid.Value },
+                        { "pid", finding.Pid ?? 0 },
                         { "target", finding.Target },
                         { "details", finding.Details }
                     };

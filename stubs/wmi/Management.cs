@@ -14,21 +14,24 @@ using System.Threading;
 
 namespace System.Management
 {
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         internal readonly Dictionary<string, object> Properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
         // Like WMI, a property that is not in the result (not selected, unknown) throws.
         public object this[string propertyName] { get { return Properties[propertyName]; } }
+
+        public void Dispose() { }
     }
 
     public class ManagementObject : ManagementBaseObject { }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> _items;
         internal ManagementObjectCollection(List<ManagementObject> items) { _items = items; }
         public IEnumerator GetEnumerator() { return _items.GetEnumerator(); }
+        public void Dispose() { }
     }
 
     public class ManagementObjectSearcher : IDisposable
