@@ -53,7 +53,7 @@ namespace ProxSuitePRO.Engines
                     {
                         // The cap keeps the cast to int in range and bounds memory use. A 100 MB
                         // region yields only its first 32 MB (33554432 bytes).
-                        int readSize = (int)Math.Min((long)(IntPtr)mbi.RegionSize, 32 * 1024 * 1024); // max 32 MB chunk per region
+                        int readSize = (int)Math.Min((long)mbi.RegionSize, 32 * 1024 * 1024); // max 32 MB chunk per region
                         byte[] buffer = new byte[readSize];
                         int bytesRead = 0;
 
@@ -62,7 +62,7 @@ namespace ProxSuitePRO.Engines
                             // Base address in hex and size in whole KB. A 65536-byte read at
                             // 0x1A0000 from PID 1234 gives "dump_pid1234_0x1A0000_64KB.bin". A
                             // read under 1024 bytes shows 0KB because of integer division.
-                            string fileName = string.Format("dump_pid{0}_0x{1:X}_{2}KB.bin", pid, ((IntPtr)mbi.BaseAddress).ToInt64(), bytesRead / 1024);
+                            string fileName = string.Format("dump_pid{0}_0x{1:X}_{2}KB.bin", pid, mbi.BaseAddress.ToInt64(), bytesRead / 1024);
                             string fullPath = Path.Combine(outputDir, fileName);
 
                             // ReadProcessMemory may return fewer bytes than asked, so only the
@@ -74,7 +74,7 @@ namespace ProxSuitePRO.Engines
                         }
                     }
 
-                    long nextAddress = ((IntPtr)mbi.BaseAddress).ToInt64() + ((IntPtr)mbi.RegionSize).ToInt64();
+                    long nextAddress = mbi.BaseAddress.ToInt64() + mbi.RegionSize.ToInt64();
                     // If base plus size does not move forward, stepping on would loop forever on
                     // the same region, so the walk ends.
                     if (nextAddress <= address) break;
@@ -188,7 +188,7 @@ namespace ProxSuitePRO.Engines
                                 {
                                     // Each region contributes at most its first 128 KB (131072
                                     // bytes). A signature lying past that offset is not seen.
-                                    int sz = (int)Math.Min((long)(IntPtr)mbi.RegionSize, 128 * 1024);
+                                    int sz = (int)Math.Min((long)mbi.RegionSize, 128 * 1024);
                                     byte[] buf = new byte[sz];
                                     int bytesRead;
                                     if (ReadProcessMemory(hProc, mbi.BaseAddress, buf, sz, out bytesRead) && bytesRead > 0)
@@ -204,7 +204,7 @@ namespace ProxSuitePRO.Engines
                                             {
                                                 Module = "YARA Signature Scanner",
                                                 Severity = "CRITICAL",
-                                                Target = proc.ProcessName + " (PID: " + proc.Id + ") @ 0x" + ((IntPtr)mbi.BaseAddress).ToInt64().ToString("X"),
+                                                Target = proc.ProcessName + " (PID: " + proc.Id + ") @ 0x" + mbi.BaseAddress.ToInt64().ToString("X"),
                                                 Details = "YARA RULE HIT! Rule: '" + hit.RuleName + "' matched in RAM. " + hit.Description,
                                                 Pid = proc.Id
                                             };
@@ -213,7 +213,7 @@ namespace ProxSuitePRO.Engines
                                         }
                                     }
                                 }
-                                addr = new IntPtr(((IntPtr)mbi.BaseAddress).ToInt64() + ((IntPtr)mbi.RegionSize).ToInt64());
+                                addr = new IntPtr(mbi.BaseAddress.ToInt64() + mbi.RegionSize.ToInt64());
                                 iter++;
                             }
                         }
@@ -807,7 +807,7 @@ namespace ProxSuitePRO.Engines
                                     {
                                         // At most the first 256 KB (262144 bytes) of each region
                                         // are searched.
-                                        int bufferSize = (int)Math.Min((long)(IntPtr)mbi.RegionSize, 256 * 1024);
+                                        int bufferSize = (int)Math.Min((long)mbi.RegionSize, 256 * 1024);
                                         byte[] buffer = new byte[bufferSize];
                                         int bytesRead;
 
@@ -841,7 +841,7 @@ namespace ProxSuitePRO.Engines
                                                     if (precededBySyscallNumber)
                                                     {
                                                         stubsFound++;
-                                                        IntPtr hitAddr = new IntPtr(((IntPtr)mbi.BaseAddress).ToInt64() + i);
+                                                        IntPtr hitAddr = new IntPtr(mbi.BaseAddress.ToInt64() + i);
                                                         FindingItem fItem = new FindingItem
                                                         {
                                                             Module = "Direct Syscall Hunter",
@@ -863,7 +863,7 @@ namespace ProxSuitePRO.Engines
                                 }
                                 // The next query starts right after the current region. A
                                 // zero-size region would query the same address again.
-                                address = new IntPtr(((IntPtr)mbi.BaseAddress).ToInt64() + ((IntPtr)mbi.RegionSize).ToInt64());
+                                address = new IntPtr(mbi.BaseAddress.ToInt64() + mbi.RegionSize.ToInt64());
                             }
                         }
                         finally

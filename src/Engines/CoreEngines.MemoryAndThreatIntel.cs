@@ -38,8 +38,8 @@ namespace ProxSuitePRO.Engines
                             // executable at once; image-backed code is never RWX.
                             if (mbi.State == MEM_COMMIT && mbi.Type == MEM_PRIVATE && mbi.Protect == PAGE_EXECUTE_READWRITE)
                             {
-                                long baseAddr = ((IntPtr)mbi.BaseAddress).ToInt64();
-                                long size = ((IntPtr)mbi.RegionSize).ToInt64();
+                                long baseAddr = mbi.BaseAddress.ToInt64();
+                                long size = mbi.RegionSize.ToInt64();
                                 var fItem = new FindingItem
                                 {
                                     Module = "MemGuard",
@@ -51,7 +51,7 @@ namespace ProxSuitePRO.Engines
                                 findings.Add(fItem);
                                 SiemLogWriter.AppendToLiveLog(fItem);
                             }
-                            long next = ((IntPtr)mbi.BaseAddress).ToInt64() + ((IntPtr)mbi.RegionSize).ToInt64();
+                            long next = mbi.BaseAddress.ToInt64() + mbi.RegionSize.ToInt64();
                             if (next <= address.ToInt64()) break;
                             address = new IntPtr(next);
                         }
