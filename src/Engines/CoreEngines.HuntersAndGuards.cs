@@ -799,7 +799,7 @@ namespace ProxSuitePRO.Engines
                             {
                                 bool isTargetProtect = (mbi.Protect == PAGE_EXECUTE_READWRITE) ||
                                                        (mbi.Protect == 0x20) ||
-                                                       (mbi.Protect == PROCESS_VM_READ);
+                                                       (mbi.Protect == PAGE_EXECUTE);
 
                                 if (mbi.State == MEM_COMMIT)
                                 {

@@ -354,9 +354,9 @@ namespace ProxSuitePRO.Engines
                                 // Each row is read as 24 bytes after a 4-byte count at the start
                                 // of the buffer, with the state at offset 0 and the owning PID at
                                 // offset 20. Only rows whose state equals 5 add their PID.
-                                int rowPtr = 4 + (i * rowSize);
-                                int pid = System.Runtime.InteropServices.Marshal.ReadInt32(buffer, rowPtr + 20);
-                                int state = System.Runtime.InteropServices.Marshal.ReadInt32(buffer, rowPtr + 0);
+                                int rowOffset = 4 + (i * rowSize);
+                                int pid = System.Runtime.InteropServices.Marshal.ReadInt32(buffer, rowOffset + 20);
+                                int state = System.Runtime.InteropServices.Marshal.ReadInt32(buffer, rowOffset + 0);
                                 if (state == 5) netConnPids.Add(pid);
                             }
                         }

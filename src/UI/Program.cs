@@ -78,24 +78,24 @@ namespace ProxSuitePRO.UI
                 {
                     try
                     {
-                        List<FindingItem> sites = new List<FindingItem>();
-                        sites.AddRange(CoreEngines.RunMemGuardScan());
-                        sites.AddRange(CoreEngines.RunDefenderAndHostsScan());
-                        sites.AddRange(CoreEngines.AuditOsHardening());
-                        sites.AddRange(CoreEngines.RunThreatScoreScan());
-                        sites.AddRange(CoreEngines.RunThreatIntelCorrelation());
-                        sites.AddRange(CoreEngines.RunNetSentinelScan());
-                        sites.AddRange(CoreEngines.RunLolbasCommandLineScan());
-                        sites.AddRange(CoreEngines.RunDnsCacheDgaScan());
+                        List<FindingItem> findings = new List<FindingItem>();
+                        findings.AddRange(CoreEngines.RunMemGuardScan());
+                        findings.AddRange(CoreEngines.RunDefenderAndHostsScan());
+                        findings.AddRange(CoreEngines.AuditOsHardening());
+                        findings.AddRange(CoreEngines.RunThreatScoreScan());
+                        findings.AddRange(CoreEngines.RunThreatIntelCorrelation());
+                        findings.AddRange(CoreEngines.RunNetSentinelScan());
+                        findings.AddRange(CoreEngines.RunLolbasCommandLineScan());
+                        findings.AddRange(CoreEngines.RunDnsCacheDgaScan());
                         // Null rules directory, the same value `--yara` passes when no directory
                         // argument is given.
-                        sites.AddRange(CoreEngines.RunYaraScan(null));
-                        sites.AddRange(CoreEngines.RunProcessTreeBehaviorScan());
-                        sites.AddRange(CoreEngines.RunEtwProcessEventAudit());
+                        findings.AddRange(CoreEngines.RunYaraScan(null));
+                        findings.AddRange(CoreEngines.RunProcessTreeBehaviorScan());
+                        findings.AddRange(CoreEngines.RunEtwProcessEventAudit());
                         // The report is written before dispatch, so a failure inside
                         // DispatchFindings still leaves the HTML report on disk.
-                        CoreEngines.ExportExecutiveHtmlReport(sites, CGAuthEngine.GetHardwareId(), "AutoScan");
-                        SiemDispatcher.DispatchFindings(sites);
+                        CoreEngines.ExportExecutiveHtmlReport(findings, CGAuthEngine.GetHardwareId(), "AutoScan");
+                        SiemDispatcher.DispatchFindings(findings);
                     }
                     catch { }
                     return;
