@@ -333,19 +333,21 @@ namespace ProxSuitePRO.Engines
             int selfPid = Process.GetCurrentProcess().Id;
             var netConnPids = new HashSet<int>();
 
+            const int AF_INET = 2;
+            const int TCP_TABLE_OWNER_PID_ALL = 5;
             try
             {
                 int bufSize = 0;
                 // This sizing call passes no buffer and only fills bufSize. If the table grows
                 // before the second call, that call returns nonzero and no PIDs are collected, so
                 // NET_CONN is never set for this scan.
-                GetExtendedTcpTable(IntPtr.Zero, ref bufSize, false, 2, 5, 0);
+                GetExtendedTcpTable(IntPtr.Zero, ref bufSize, false, AF_INET, TCP_TABLE_OWNER_PID_ALL, 0);
                 if (bufSize > 0)
                 {
                     IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(bufSize);
                     try
                     {
-                        if (GetExtendedTcpTable(buffer, ref bufSize, false, 2, 5, 0) == 0)
+                        if (GetExtendedTcpTable(buffer, ref bufSize, false, AF_INET, TCP_TABLE_OWNER_PID_ALL, 0) == 0)
                         {
                             int numEntries = System.Runtime.InteropServices.Marshal.ReadInt32(buffer);
                             int rowSize = 24;
