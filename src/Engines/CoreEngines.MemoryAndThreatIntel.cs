@@ -12,7 +12,7 @@ namespace ProxSuitePRO.Engines
     public static partial class CoreEngines
     {
         // ==========================================================
-        // MODULE 11: MEMGUARD (Unbacked RWX Shellcode Pages)
+        // MEMGUARD (Unbacked RWX Shellcode Pages)
         // ==========================================================
         public static List<FindingItem> RunMemGuardScan()
         {
@@ -77,7 +77,7 @@ namespace ProxSuitePRO.Engines
         }
 
         // ==========================================================
-        // MODULE 12: HOLLOWHUNTER (Process Hollowing, T1055.012)
+        // HOLLOWHUNTER (Process Hollowing, T1055.012)
         // ==========================================================
         public static List<FindingItem> RunHollowHunterScan()
         {
@@ -133,7 +133,7 @@ namespace ProxSuitePRO.Engines
         }
 
         // ==========================================================
-        // MODULE 13: EVASIONHUNTER (Process Ghosting & Module Stomping)
+        // EVASIONHUNTER (Process Ghosting & Module Stomping)
         // ==========================================================
         public static List<FindingItem> RunModuleStompAndGhostScan()
         {
@@ -250,7 +250,7 @@ namespace ProxSuitePRO.Engines
         }
 
         // ==========================================================
-        // MODULE 14: THREAT INTEL C2 RADAR (abuse.ch Feodo Tracker IP Blocklist)
+        // THREAT INTEL C2 RADAR (abuse.ch Feodo Tracker IP Blocklist)
         // ==========================================================
         private static string C2FeedConfigPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "prox_c2feed.cfg");
 

@@ -20,7 +20,7 @@ namespace ProxSuitePRO.Engines
     public static partial class CoreEngines
     {
         // ==========================================================
-        // MODULE 1: VAULTSHIELD (Infostealer & Wallet Protection)
+        // VAULTSHIELD (Infostealer & Wallet Protection)
         // ==========================================================
         public static List<FindingItem> RunVaultShieldScan()
         {
@@ -100,7 +100,7 @@ namespace ProxSuitePRO.Engines
         }
 
         // ==========================================================
-        // MODULE 2: NETSENTINEL (TCP Connection Watchdog)
+        // NETSENTINEL (TCP Connection Watchdog)
         // ==========================================================
         public static List<FindingItem> RunNetSentinelScan()
         {
@@ -192,7 +192,7 @@ namespace ProxSuitePRO.Engines
         }
 
         // ==========================================================
-        // MODULE 3: OMNITRIAGE PRO (Strategy Logic & Run Key Persistence)
+        // OMNITRIAGE PRO (Strategy Logic & Run Key Persistence)
         // ==========================================================
         public static List<FindingItem> RunOmniTriageScan()
         {
@@ -249,7 +249,7 @@ namespace ProxSuitePRO.Engines
         }
 
         // ==========================================================
-        // MODULE 4: TRUEVERDICT PRO (SHA256 & Shannon Entropy Engine)
+        // TRUEVERDICT PRO (SHA256 & Shannon Entropy Engine)
         // ==========================================================
         public static FindingItem AnalyzeFileEntropyAndHash(string filePath)
         {
@@ -321,7 +321,7 @@ namespace ProxSuitePRO.Engines
         }
 
         // ==========================================================
-        // MODULE 5: OS HARDENER
+        // OS HARDENER
         // Audits core OS env vars, UAC, memory integrity & event log service
         // ==========================================================
         public static List<FindingItem> AuditOsHardening()
@@ -419,7 +419,7 @@ namespace ProxSuitePRO.Engines
         }
 
         // ==========================================================
-        // MODULE 6: DRIVERRADAR (Vulnerable Driver & BYOVD Rootkit Audit)
+        // DRIVERRADAR (Vulnerable Driver & BYOVD Rootkit Audit)
         // ==========================================================
         public static List<FindingItem> RunDriverRadarScan()
         {
@@ -509,7 +509,7 @@ namespace ProxSuitePRO.Engines
         }
 
         // ==========================================================
-        // MODULE 7: AMSISHIELD & ETW (Memory Patching / AMSI & ETW Bypass Detection)
+        // AMSISHIELD & ETW (Memory Patching / AMSI & ETW Bypass Detection)
         // Audits critical telemetry functions in ntdll.dll & amsi.dll from in-memory bypass patches
         // ==========================================================
         public static List<FindingItem> RunAmsiEtwShieldScan()
@@ -609,7 +609,7 @@ namespace ProxSuitePRO.Engines
         }
 
         // ==========================================================
-        // MODULE 8 & 9: DEFENDER TAMPER & HOSTS/PROXY GUARD (Registry & Hosts Audit)
+        // DEFENDER TAMPER & HOSTS/PROXY GUARD (Registry & Hosts Audit)
         // ==========================================================
         public static List<FindingItem> RunDefenderAndHostsScan()
         {
@@ -718,7 +718,7 @@ namespace ProxSuitePRO.Engines
         }
 
         // ==========================================================
-        // MODULE 10: GHOSTPERSIST (Winlogon Shell & IFEO Execution Hijacks)
+        // GHOSTPERSIST (Winlogon Shell & IFEO Execution Hijacks)
         // Audits Winlogon Shell and IFEO Debugger hijacks
         // ==========================================================
         public static List<FindingItem> RunGhostPersistScan()
