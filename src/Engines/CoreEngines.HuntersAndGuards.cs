@@ -193,8 +193,7 @@ namespace ProxSuitePRO.Engines
                                     int bytesRead;
                                     if (ReadProcessMemory(hProc, mbi.BaseAddress, buf, sz, out bytesRead) && bytesRead > 0)
                                     {
-                                        var hits = yara.ScanMemory(buf);
-                                        foreach (var hit in hits)
+                                        foreach (var hit in yara.ScanMemory(buf))
                                         {
                                             // Every hit becomes its own CRITICAL finding and is
                                             // pushed to the live log right away. One region can
@@ -257,8 +256,7 @@ namespace ProxSuitePRO.Engines
             var findings = new List<FindingItem>();
             try
             {
-                var analyzer = new ProcessTreeAnalyzer();
-                var chainHits = analyzer.AnalyzeLineage();
+                var chainHits = new ProcessTreeAnalyzer().AnalyzeLineage();
                 foreach (var hit in chainHits)
                 {
                     findings.Add(hit);
@@ -769,8 +767,7 @@ namespace ProxSuitePRO.Engines
 
             try
             {
-                Process[] processes = Process.GetProcesses();
-                foreach (var proc in processes)
+                foreach (var proc in Process.GetProcesses())
                 {
                     if (proc.Id <= 4) continue;
                     try

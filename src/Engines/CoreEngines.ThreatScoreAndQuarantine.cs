@@ -607,8 +607,7 @@ namespace ProxSuitePRO.Engines
                 string hash = "";
                 using (var sha = System.Security.Cryptography.SHA256.Create())
                 {
-                    byte[] hashBytes = sha.ComputeHash(fileBytes);
-                    hash = BitConverter.ToString(hashBytes).Replace("-", "").ToLowerInvariant();
+                    hash = BitConverter.ToString(sha.ComputeHash(fileBytes)).Replace("-", "").ToLowerInvariant();
                 }
 
                 // The plaintext buffer is cleared only after the SHA-256 has been computed from
@@ -714,8 +713,7 @@ namespace ProxSuitePRO.Engines
             try
             {
                 string vaultDir = GetQuarantineDir();
-                var metaFiles = Directory.GetFiles(vaultDir, "*.pqm");
-                foreach (var metaFile in metaFiles)
+                foreach (var metaFile in Directory.GetFiles(vaultDir, "*.pqm"))
                 {
                     try
                     {

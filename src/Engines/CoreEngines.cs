@@ -259,8 +259,7 @@ namespace ProxSuitePRO.Engines
             string sha256Hex;
             using (var sha = System.Security.Cryptography.SHA256.Create())
             {
-                byte[] hashBytes = sha.ComputeHash(data);
-                sha256Hex = BitConverter.ToString(hashBytes).Replace("-", "").ToLowerInvariant();
+                sha256Hex = BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
             }
 
             // Shannon Entropy Calculation (0.0 to 8.0)
@@ -673,9 +672,8 @@ namespace ProxSuitePRO.Engines
                 // A missing or unreadable hosts file adds no finding, not even the CLEAN one.
                 if (File.Exists(hostsPath))
                 {
-                    string[] lines = File.ReadAllLines(hostsPath);
                     int customEntries = 0;
-                    foreach (string line in lines)
+                    foreach (string line in File.ReadAllLines(hostsPath))
                     {
                         string trimmed = line.Trim();
                         // Ignore comments, empty lines, and standard loopback locals

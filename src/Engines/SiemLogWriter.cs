@@ -45,10 +45,7 @@ namespace ProxSuitePRO.Engines
                         { "details", finding.Details }
                     };
 
-                    JavaScriptSerializer serializer = new JavaScriptSerializer();
-                    string jsonLine = serializer.Serialize(payload);
-
-                    File.AppendAllText(LogPath, jsonLine + Environment.NewLine, Encoding.UTF8);
+                    File.AppendAllText(LogPath, new JavaScriptSerializer().Serialize(payload) + Environment.NewLine, Encoding.UTF8);
                 }
                 catch
                 {

@@ -246,8 +246,7 @@ namespace ProxSuitePRO.UI
                         return;
                     }
                     string msg;
-                    bool success = MainDashboardForm.InstallToStartup(out msg);
-                    if (success)
+                    if (MainDashboardForm.InstallToStartup(out msg))
                     {
                         Console.ForegroundColor = ConsoleColor.Green;
                         Console.WriteLine("\n[+] SUCCESS: " + msg + "\n");
@@ -548,8 +547,7 @@ EXAMPLES:
                 }
                 if (args[i] == "--html")
                 {
-                    string hw = CGAuthEngine.GetHardwareId();
-                    string fp = CoreEngines.ExportExecutiveHtmlReport(all, hw, "Community Edition (MIT)");
+                    string fp = CoreEngines.ExportExecutiveHtmlReport(all, CGAuthEngine.GetHardwareId(), "Community Edition (MIT)");
                     Console.ForegroundColor = ConsoleColor.Green;
                     Console.WriteLine("[✓] Executive HTML Dashboard exported: " + fp);
                     Console.ResetColor();
