@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ProxSuitePRO.Tests
 {
-    public class JobTestsA
+    public class AuditEngineTests
     {
         // Sets values under root\path for the duration of act, then removes exactly what it added:
         // the values (or their old data put back), or the topmost key it had to create.

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ProxSuitePRO.Tests
 {
-    public class BuildTests
+    public class SecurityTests
     {
         [Fact]
         public void OsHardenerReadsRegistryDwordsAndFallsBackToDefaults()

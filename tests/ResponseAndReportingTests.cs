@@ -12,7 +12,7 @@ using Xunit;
 
 namespace ProxSuitePRO.Tests
 {
-    public class JobTestsB
+    public class ResponseAndReportingTests
     {
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         private static string ProgramData => Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
